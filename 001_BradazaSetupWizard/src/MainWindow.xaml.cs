@@ -86,7 +86,7 @@ namespace BradazaSetupWizard
             // the constructor runs.
             UpdateRootClip();
             _toast = new ToastHost();
-            // The toast host sits on a Canvas that spans both grid rows, so toasts draw above the
+            // The toast host fills a Grid that spans both grid rows, so toasts draw above the
             // title bar and the pages.
             ToastLayer.Children.Add(_toast);
 
@@ -99,13 +99,14 @@ namespace BradazaSetupWizard
                                   Step5Label, Step6Label, Step7Label, Step8Label  };
 
             // Saved values replace the field defaults, so a re-run starts from the last committed
-            // choices. _serverIp is not loaded here.
+            // choices. _serverIp is loaded only in public mode, where it is the public address.
             _installRoot  = RegistryHelper.GetInstallRoot();
             _sqlInstance  = RegistryHelper.GetSqlInstance();
             _sqlAuthMode  = RegistryHelper.GetSqlAuthMode();
             _sqlUser      = RegistryHelper.GetSqlUser();
             _sqlPassword  = RegistryHelper.GetSqlPassword();
             _setupMode    = RegistryHelper.GetSetupMode();
+            if (_setupMode == "public") _serverIp = RegistryHelper.GetServerIp();
 
             // Setup is treated as complete only when this flag was set when the summary page was
             // built.
@@ -1351,9 +1352,8 @@ namespace BradazaSetupWizard
                 var gameLanHint    = lanIp != null ? "Share with players on the same local network" : "LAN IP not detected — check your network adapter";
                 webSection.Children.Add(MakeUrlCard("On your network", gameLanDisplay, gameLanHint));
 
-                // The internet address comes from this session's _serverIp. OnLoaded does not read
-                // it back from the registry, so on a later run it starts empty until the Server
-                // Type page detects or receives it.
+                // The internet address comes from _serverIp, which OnLoaded reads back from the
+                // registry in public mode or the Server Type page detects or receives.
                 var gamePubDisplay = !string.IsNullOrWhiteSpace(_serverIp) ? _serverIp : "<your-public-ip>";
                 // This hint text and the router note below each carry their own fixed port list.
                 webSection.Children.Add(MakeUrlCard("From the internet", gamePubDisplay, "Requires port forwarding — TCP 9010, 9013, 9016–9028 on your router"));
