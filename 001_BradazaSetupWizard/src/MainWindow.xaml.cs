@@ -799,7 +799,13 @@ namespace BradazaSetupWizard
                     CreateNoWindow = true
                 };
                 using var proc = Process.Start(psi);
-                proc?.WaitForExit(600_000); // up to 10 minutes
+                // An installer still running after 10 minutes is ended, so Retry cannot start a
+                // second one beside it.
+                if (proc != null && !proc.WaitForExit(600_000))
+                {
+                    proc.Kill(true);
+                    throw new TimeoutException("SQL Express installer did not finish within 10 minutes");
+                }
                 // Exit code 3010 counts as success, as it does for Windows Installer: install
                 // done, reboot needed.
                 if (proc?.ExitCode != 0 && proc?.ExitCode != 3010)
@@ -1356,7 +1362,7 @@ namespace BradazaSetupWizard
                 // registry in public mode or the Server Type page detects or receives.
                 var gamePubDisplay = !string.IsNullOrWhiteSpace(_serverIp) ? _serverIp : "<your-public-ip>";
                 // This hint text and the router note below each carry their own fixed port list.
-                webSection.Children.Add(MakeUrlCard("From the internet", gamePubDisplay, "Requires port forwarding — TCP 9010, 9013, 9016–9028 on your router"));
+                webSection.Children.Add(MakeUrlCard("From the internet", gamePubDisplay, "Requires port forwarding — TCP 9010, 9110, 9112, 9116 on your router"));
             }
 
             panel.Children.Add(webSection);
@@ -1839,11 +1845,13 @@ namespace BradazaSetupWizard
                         };
                         using var proc = Process.Start(psi)!;
                         // Both output streams are read to the end before waiting on the process,
-                        // so WaitForExit is reached only once the script has closed them. Its
+                        // stderr on its own task so that neither pipe can fill and block the
+                        // script. WaitForExit is reached only once the script has closed them. Its
                         // 600,000 ms limit (ten minutes) then covers only the time between stream
                         // close and process exit.
+                        var stderrRead = proc.StandardError.ReadToEndAsync();
                         var stdout = proc.StandardOutput.ReadToEnd();
-                        var stderr = proc.StandardError.ReadToEnd();
+                        var stderr = stderrRead.Result;
                         proc.WaitForExit(600_000);
                         sb.Append(stdout);
                         if (!string.IsNullOrWhiteSpace(stderr)) sb.Append("\n" + stderr);
