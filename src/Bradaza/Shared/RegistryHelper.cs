@@ -1,13 +1,7 @@
 using System;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Windows.Media.Effects;
-using System.Data;
 using System.Security.Cryptography;
 
 namespace Bradaza.Shared

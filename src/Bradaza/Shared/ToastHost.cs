@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Media.Effects;
-using System.Windows.Documents;
 #nullable enable
 
 namespace Bradaza.Shared
