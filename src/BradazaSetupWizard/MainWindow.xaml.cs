@@ -10,12 +10,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Threading;
 using Bradaza.Shared;
-
-using ToastType              = Bradaza.Shared.ToastType;
-using DispatcherPriority     = System.Windows.Threading.DispatcherPriority;
-using DispatcherTimer        = System.Windows.Threading.DispatcherTimer;
-using OrientationH           = System.Windows.Controls.Orientation;
 
 namespace BradazaSetupWizard
 {
@@ -74,7 +70,7 @@ namespace BradazaSetupWizard
         /// </summary>
         private void UpdateRootClip()
         {
-            RootBorder.Clip = new System.Windows.Media.RectangleGeometry(
+            RootBorder.Clip = new RectangleGeometry(
                 new Rect(0, 0, RootBorder.ActualWidth, RootBorder.ActualHeight), 12, 12);
         }
 
@@ -430,7 +426,7 @@ namespace BradazaSetupWizard
                 };
                 foreach (var (icon, text) in items)
                 {
-                    var row = new StackPanel { Orientation = OrientationH.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+                    var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
                     row.Children.Add(new TextBlock { Text = icon, Foreground = (Brush)FindResource("AccentTealBrush"), FontSize = 13, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
                     row.Children.Add(new TextBlock { Text = text, FontFamily = new FontFamily("Segoe UI Variable, Segoe UI"), FontSize = 13, Foreground = (Brush)FindResource("TextSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
                     infoStack.Children.Add(row);
@@ -780,9 +776,9 @@ namespace BradazaSetupWizard
 
         private async Task InstallSqlExpressAsync()
         {
-            var installer = System.IO.Path.Combine(_installRoot, "prereqs", "sql2022-express.exe");
-            if (!System.IO.File.Exists(installer))
-                throw new System.IO.FileNotFoundException(
+            var installer = Path.Combine(_installRoot, "prereqs", "sql2022-express.exe");
+            if (!File.Exists(installer))
+                throw new FileNotFoundException(
                     "SQL Server offline installer not found. The MSI may not have installed correctly — " +
                     "try reinstalling the Setup Tool.");
 
@@ -815,9 +811,9 @@ namespace BradazaSetupWizard
 
         private async Task InstallNodeAsync()
         {
-            var installer = System.IO.Path.Combine(_installRoot, "prereqs", "node-lts.msi");
-            if (!System.IO.File.Exists(installer))
-                throw new System.IO.FileNotFoundException(
+            var installer = Path.Combine(_installRoot, "prereqs", "node-lts.msi");
+            if (!File.Exists(installer))
+                throw new FileNotFoundException(
                     $"Node.js installer not found at: {installer}");
 
             await Task.Run(() =>
@@ -886,7 +882,7 @@ namespace BradazaSetupWizard
             _sqlCredPanel.Children.Add(_sqlPassBox);
             panel.Children.Add(_sqlCredPanel);
 
-            var testPanel = new StackPanel { Orientation = OrientationH.Horizontal, Margin = new Thickness(0, 20, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            var testPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 20, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             var testBtn   = new Button { Content = "Test Connection", Style = (Style)FindResource("ButtonSecondary"), Padding = new Thickness(16, 9, 16, 9) };
             testBtn.Click += TestSqlConnection_Click;
             testPanel.Children.Add(testBtn);
@@ -982,10 +978,10 @@ namespace BradazaSetupWizard
             var panel = new StackPanel();
             panel.Children.Add(MakePageHeader("Install Game Services", "We'll install and configure the Fiesta Online server services. This may take a minute."));
 
-            var loginExe = System.IO.Path.Combine(_installRoot, "apps", "server", "runtime", "Server", "Login", "Login.exe");
+            var loginExe = Path.Combine(_installRoot, "apps", "server", "runtime", "Server", "Login", "Login.exe");
             // Without the Login executable there is nothing for the bootstrap script to register.
             // The page returns early with only a warning and no install button.
-            if (!System.IO.File.Exists(loginExe))
+            if (!File.Exists(loginExe))
             {
                 var errBanner = new Border
                 {
@@ -1088,7 +1084,7 @@ namespace BradazaSetupWizard
                 {
                     bool found = registered.Any(s => string.Equals(s.ServiceName, name, StringComparison.OrdinalIgnoreCase));
                     if (!found) allPresent = false;
-                    var row = new StackPanel { Orientation = OrientationH.Horizontal, Margin = new Thickness(0, 3, 0, 0) };
+                    var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 0) };
                     row.Children.Add(new TextBlock
                     {
                         Text       = found ? "✓" : "✕",
@@ -1150,13 +1146,13 @@ namespace BradazaSetupWizard
                     _servicesProgressPanel!,
                     success: () => {
                         runBtn.Content = "✓ Bootstrap Complete";
-                        _toast.Show("Bootstrap complete — verifying services...", Bradaza.Shared.ToastType.Success, 4000);
+                        _toast.Show("Bootstrap complete — verifying services...", ToastType.Success, 4000);
                         PopulateServiceStatus();
                     },
                     failure: () => {
                         runBtn.IsEnabled = true;
                         runBtn.Content   = "Retry";
-                        _toast.Show("Service installation failed. Check the log below.", Bradaza.Shared.ToastType.Error, 4000);
+                        _toast.Show("Service installation failed. Check the log below.", ToastType.Error, 4000);
                         // The status list is shown after a failure too, so the operator can see
                         // which services the partial run did register.
                         PopulateServiceStatus();
@@ -1387,7 +1383,7 @@ namespace BradazaSetupWizard
                 panel.Children.Add(note);
             }
 
-            var buttonRow = new StackPanel { Orientation = OrientationH.Horizontal, Margin = new Thickness(0, 28, 0, 0) };
+            var buttonRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 28, 0, 0) };
             var btnOpen   = new Button { Content = "Open Website", Style = (Style)FindResource("ButtonSecondary"), Padding = new Thickness(20, 10, 20, 10), Margin = new Thickness(0, 0, 12, 0) };
             // UseShellExecute is needed on .NET 6 to open a URL in the default browser. Without
             // it, Process.Start treats the URL as a program to run.
@@ -1400,9 +1396,9 @@ namespace BradazaSetupWizard
                 // the file is missing.
                 var cc = RegistryHelper.GetControlCenterPath();
                 if (string.IsNullOrWhiteSpace(cc))
-                    cc = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    cc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                         "Bradaza", "Control Center", "FenveRio.exe");
-                if (System.IO.File.Exists(cc))
+                if (File.Exists(cc))
                     Process.Start(new ProcessStartInfo(cc) { UseShellExecute = true });
                 else
                     _toast.Show("Control Center not found.\nExpected: " + cc, ToastType.Warning, 4000);
@@ -1429,7 +1425,7 @@ namespace BradazaSetupWizard
             // The URL is captured in a local copy so the Copy handler keeps the value this card
             // was built with.
             var capturedUrl = url;
-            btn.Click += (_, _) => { System.Windows.Clipboard.SetText(capturedUrl); _toast.Show("Copied to clipboard!", ToastType.Success, 4000); };
+            btn.Click += (_, _) => { Clipboard.SetText(capturedUrl); _toast.Show("Copied to clipboard!", ToastType.Success, 4000); };
             Grid.SetColumn(btn, 1);
             row.Children.Add(inner);
             row.Children.Add(btn);
@@ -1604,7 +1600,7 @@ namespace BradazaSetupWizard
 
             foreach (var (num, title, detail) in steps)
             {
-                var row = new StackPanel { Orientation = OrientationH.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
 
                 // Number badge
                 var badge = new Border
@@ -1736,7 +1732,7 @@ namespace BradazaSetupWizard
             // these icon and label blocks.
             foreach (var step in steps)
             {
-                var row = new StackPanel { Orientation = OrientationH.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
                 var icon = new TextBlock { Text = "○", Foreground = (Brush)FindResource("TextMutedBrush"), Margin = new Thickness(0, 0, 10, 0), FontSize = 13, VerticalAlignment = VerticalAlignment.Center };
                 var lbl  = new TextBlock { Text = step, FontFamily = new FontFamily("Segoe UI Variable, Segoe UI"), FontSize = 13, Foreground = (Brush)FindResource("TextMutedBrush"), VerticalAlignment = VerticalAlignment.Center };
                 row.Children.Add(icon);
