@@ -148,7 +148,7 @@ namespace BradazaSetupWizard
                     // Completed — green with checkmark
                     dot.Background = completeGreen;
                     dot.BorderThickness = new Thickness(0);
-                    if (dot.Child is TextBlock dotTb1) { dotTb1.Text = "✓"; dotTb1.Foreground = Brushes.White; }
+                    if (dot.Child is TextBlock dotText) { dotText.Text = "✓"; dotText.Foreground = Brushes.White; }
                     label.Foreground = (Brush)FindResource("TextSecondaryBrush");
                 }
                 else if (number == _currentStep)
@@ -156,7 +156,7 @@ namespace BradazaSetupWizard
                     // Active — indigo→teal gradient
                     dot.Background = accentGrad;
                     dot.BorderThickness = new Thickness(0);
-                    if (dot.Child is TextBlock dotTb2) { dotTb2.Text = number.ToString(); dotTb2.Foreground = Brushes.White; }
+                    if (dot.Child is TextBlock dotText) { dotText.Text = number.ToString(); dotText.Foreground = Brushes.White; }
                     label.Foreground = (Brush)FindResource("TextPrimaryBrush");
                 }
                 else
@@ -165,7 +165,7 @@ namespace BradazaSetupWizard
                     dot.Background = surfaceBg;
                     dot.BorderBrush = borderBrush;
                     dot.BorderThickness = new Thickness(1);
-                    if (dot.Child is TextBlock dotTb3) { dotTb3.Text = number.ToString(); dotTb3.Foreground = (Brush)FindResource("TextMutedBrush"); }
+                    if (dot.Child is TextBlock dotText) { dotText.Text = number.ToString(); dotText.Foreground = (Brush)FindResource("TextMutedBrush"); }
                     label.Foreground = (Brush)FindResource("TextMutedBrush");
                 }
             }
@@ -194,7 +194,7 @@ namespace BradazaSetupWizard
             BtnNext.Content = _currentStep switch
             {
                 1 => "Get Started →",
-                8 => "Finish",
+                TotalSteps => "Finish",
                 5 or 6 or 7 => "Run & Continue →",
                 _ => "Next →"
             };
@@ -354,11 +354,8 @@ namespace BradazaSetupWizard
                 Text = "BRADAZA",
                 FontFamily = new FontFamily("Segoe UI Variable, Segoe UI"),
                 FontSize = 52,
-                FontWeight = FontWeights.Bold,
-                Foreground = Brushes.Transparent
+                FontWeight = FontWeights.Bold
             };
-            // The foreground is set three times. The gradient assigned last is the one that stays.
-            greetTb.SetValue(TextBlock.ForegroundProperty, FindResource("TextPrimaryBrush"));
             var gradient = new LinearGradientBrush();
             gradient.GradientStops.Add(new GradientStop(Color.FromRgb(0x6C, 0x5C, 0xE7), 0.0));
             gradient.GradientStops.Add(new GradientStop(Color.FromRgb(0x00, 0xC9, 0xB1), 1.0));
@@ -1422,10 +1419,7 @@ namespace BradazaSetupWizard
             inner.Children.Add(new TextBlock { Text = hint, FontSize = 11, Foreground = (Brush)FindResource("TextMutedBrush"), Margin = new Thickness(0, 4, 0, 0) });
             Grid.SetColumn(inner, 0);
             var btn = new Button { Content = "Copy", Style = (Style)FindResource("ButtonGhost"), Padding = new Thickness(12, 6, 12, 6), VerticalAlignment = VerticalAlignment.Center };
-            // The URL is captured in a local copy so the Copy handler keeps the value this card
-            // was built with.
-            var capturedUrl = url;
-            btn.Click += (_, _) => { Clipboard.SetText(capturedUrl); _toast.Show("Copied to clipboard!", ToastType.Success, 4000); };
+            btn.Click += (_, _) => { Clipboard.SetText(url); _toast.Show("Copied to clipboard!", ToastType.Success, 4000); };
             Grid.SetColumn(btn, 1);
             row.Children.Add(inner);
             row.Children.Add(btn);
@@ -1778,8 +1772,8 @@ namespace BradazaSetupWizard
                     stepRows[0].label.Foreground = (Brush)FindResource("TextPrimaryBrush");
                 }
 
-                var spTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
-                spTimer.Tick += (_, _) =>
+                var spinTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
+                spinTimer.Tick += (_, _) =>
                 {
                     // The spinner only animates the row at timerStep. Once stepTimer has moved
                     // past the last row, the spinner has nothing to draw and keeps ticking
@@ -1787,7 +1781,7 @@ namespace BradazaSetupWizard
                     if (timerStep < stepRows.Count)
                         stepRows[timerStep].icon.Text = spinChars[spinFrame++ % spinChars.Length].ToString();
                 };
-                spTimer.Start();
+                spinTimer.Start();
 
                 // This timer moves the spinner forward one checklist row every 900 ms. It stops
                 // itself once it has passed the last row, so a long script leaves every row ticked
@@ -1863,7 +1857,7 @@ namespace BradazaSetupWizard
                 });
 
                 stepTimer.Stop();
-                spTimer.Stop();
+                spinTimer.Stop();
                 outputBox.Text = sb.ToString();
                 outputScroll.Visibility = Visibility.Visible;
                 outputScroll.ScrollToBottom();

@@ -107,7 +107,7 @@ namespace Bradaza.Shared
 
             // Starts transparent and 16 units lower so AnimateIn can fade and slide it into place;
             // without this it would flash fully visible first.
-            var border = new Border
+            return new Border
             {
                 Background = new SolidColorBrush(Color.FromRgb(15, 22, 41)),
                 BorderBrush = new SolidColorBrush(Color.FromRgb(30, 42, 69)),
@@ -129,8 +129,6 @@ namespace Bradaza.Shared
                 RenderTransform = new TranslateTransform(0, 16),
                 RenderTransformOrigin = new Point(0.5, 0.5),
             };
-
-            return border;
         }
 
         private static void AnimateIn(Border toast)
